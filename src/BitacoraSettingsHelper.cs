@@ -21,7 +21,7 @@ namespace BitacoraHelper
             { "TipoVersion", "1" },
             { "ConexionBDIntegraciones", ""},
             { "DirectorioDeBitacora", ""},
-            { "Clientes", new (string,string)[] { ("","")}}
+            { "Clientes", new Models.Clientes[] { new Models.Clientes { id = "", claveCliente = "" } } }
         };
 
         private static IDictionary<string, object> _defaultSyncSettings = new Dictionary<string, object>
