@@ -1,7 +1,9 @@
+using BitacoraHelper.Helpers;
 using BitacoraHelper.Models;
 using BitacoraHelper.Models.Task;
 using BitacoraHelper.Services;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -45,9 +47,66 @@ namespace BitacoraHelper.Tasks
             }
         }
 
+        /// <summary>
+        /// Sends each pending row to the cloud: its request file as an insert and, once the cloud
+        /// gave an id, its response file as an update. Every row gets its outcome and one more
+        /// try recorded; one row's failure doesn't stop the others.
+        /// </summary>
+        public static void Execute()
+        {
+            foreach (var row in _bitacoraIntegracionesService.GetPendingRows())
+            {
+                var response = new ResponseBitacoraHelper { IdBitacoraIntegraciones = row.idtransaction };
+                try
+                {
+                    if (!ValidatePendingRow(row, out List<string> errors))
+                    {
+                        response.Errores.AddRange(errors);
+                    }
+                    else
+                    {
+                        // The row's idCliente is the client key; the sync settings hold no Clientes.
+                        (int idBitacoraCloud, string insertError) = _bitacoraCloudService.InsertBitacoraCloud(GetModel<InsertBitacora>(row.requestfilepath), row.clavecliente);
+                        response.IdBitacoraCloud = idBitacoraCloud;
+                        if (insertError != null)
+                        {
+                            response.Errores.Add(insertError);
+                        }
+
+                        if (idBitacoraCloud > 0 && !string.IsNullOrEmpty(row.responsefilepath))
+                        {
+                            UpdateBitacora update = GetModel<UpdateBitacora>(row.responsefilepath);
+                            update.BitacoraCloud.IdBitacora = idBitacoraCloud;
+                            (int _, string updateError) = _bitacoraCloudService.UpdateBitacoraCloud(update);
+                            if (updateError != null)
+                            {
+                                response.Errores.Add(updateError);
+                            }
+                        }
+                    }
+                }
+                catch (Exception exc)
+                {
+                    response.Errores.Add(exc.Message);
+                }
+
+                InsertUpdateBitacora(response, row.tries + 1);
+            }
+        }
+
         private static object GetJsonData(string filepath)
         {
             return JsonConvert.DeserializeObject<object>(File.ReadAllText(filepath));
+        }
+
+        /// <summary>
+        /// A file holds the model itself or, when the call carried an error code and message, an
+        /// ErrorLogModel whose Datos is the model (LogFileHelper.GuardarArchivo).
+        /// </summary>
+        private static T GetModel<T>(string filepath)
+        {
+            var data = (JObject)GetJsonData(filepath);
+            return (data[nameof(ErrorLogModel.Datos)] ?? data).ToObject<T>();
         }
 
         /// <summary>
