@@ -50,7 +50,7 @@ public sealed class TSqlSession : IDisposable
                 }
             }
         }
-        catch (Exception exc) when (exc is SqliteException || exc is InvalidOperationException || exc is NotSupportedException)
+        catch (Exception exc)
         {
             error = exc.Message;
         }

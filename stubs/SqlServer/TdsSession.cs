@@ -32,28 +32,16 @@ public sealed class TdsSession
             while (ReadMessage(out byte type, out byte[] body))
             {
                 var output = new TokenWriter();
-                switch (type)
+                try
                 {
-                    case PreLogin:
-                        WritePreLoginResponse(output);
-                        break;
-                    case Login7:
-                        WriteLoginResponse(body, output);
-                        break;
-                    case SqlBatch:
-                        int start = (int)BitConverter.ToUInt32(body, 0);
-                        WriteResults(Encoding.Unicode.GetString(body, start, body.Length - start), new Dictionary<string, object>(), false, output);
-                        break;
-                    case Rpc:
-                        ExecuteRpc(new TdsReader(body), output);
-                        break;
-                    case Attention:
-                        output.Done(0xFD, DoneAttention, 0, 0);
-                        break;
-                    default:
-                        output.Error($"TDS message type 0x{type:X2} is not supported.");
-                        output.Done(0xFD, DoneError, 0, 0);
-                        break;
+                    Answer(type, body, output);
+                }
+                catch (Exception exc) when (!(exc is IOException))
+                {
+                    // A message that the stand-in can't read fails alone, as an error to the client.
+                    output = new TokenWriter();
+                    output.Error(exc.Message);
+                    output.Done(0xFD, DoneError, 0, 0);
                 }
 
                 Send(output.ToArray());
@@ -66,6 +54,31 @@ public sealed class TdsSession
         {
             _sql?.Dispose();
             _client.Dispose();
+        }
+    }
+
+    private void Answer(byte type, byte[] body, TokenWriter output)
+    {
+        switch (type)
+        {
+            case PreLogin:
+                WritePreLoginResponse(output);
+                break;
+            case Login7:
+                WriteLoginResponse(body, output);
+                break;
+            case SqlBatch:
+                int start = (int)BitConverter.ToUInt32(body, 0);
+                WriteResults(Encoding.Unicode.GetString(body, start, body.Length - start), new Dictionary<string, object>(), false, output);
+                break;
+            case Rpc:
+                ExecuteRpc(new TdsReader(body), output);
+                break;
+            case Attention:
+                output.Done(0xFD, DoneAttention, 0, 0);
+                break;
+            default:
+                throw new NotSupportedException($"TDS message type 0x{type:X2} is not supported.");
         }
     }
 
