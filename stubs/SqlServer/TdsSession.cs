@@ -183,9 +183,7 @@ public sealed class TdsSession
         reader.UInt16();
         if (procId != SpExecuteSql && !"sp_executesql".Equals(procedure, StringComparison.OrdinalIgnoreCase))
         {
-            output.Error($"Only sp_executesql is supported (procedure {procedure ?? procId.ToString()}).");
-            output.Done(0xFE, DoneError, 0, 0);
-            return;
+            throw new NotSupportedException($"Only sp_executesql is supported (procedure {procedure ?? procId.ToString()}).");
         }
 
         string statement = null;
