@@ -1,6 +1,7 @@
 using BitacoraHelper.Models;
 using Newtonsoft.Json;
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using RestSharp;
@@ -62,8 +63,9 @@ namespace BitacoraHelper.Helpers
                 };
                 request.AddHeader("content-type", "application/x-www-form-urlencoded");
                 request.Parameters.Clear();
-                // Values are joined into the form body as they stand, without URL encoding.
-                request.AddParameter("application/x-www-form-urlencoded", $"client_id={tokenRequest.client_id}&scope={tokenRequest.scope}&grant_type={tokenRequest.grant_type}&client_secret={tokenRequest.client_secret}", ParameterType.RequestBody);
+                // Each value is URL-encoded, so characters such as +, = and & in a secret reach the
+                // token server as they are.
+                request.AddParameter("application/x-www-form-urlencoded", $"client_id={WebUtility.UrlEncode(tokenRequest.client_id)}&scope={WebUtility.UrlEncode(tokenRequest.scope)}&grant_type={WebUtility.UrlEncode(tokenRequest.grant_type)}&client_secret={WebUtility.UrlEncode(tokenRequest.client_secret)}", ParameterType.RequestBody);
                 var response = client.Execute(request);
                 if (response.IsSuccessful)
                 {

@@ -30,6 +30,8 @@ namespace BitacoraHelper.Tests
     public sealed class StandIns : IDisposable
     {
         public const string ClaveCliente = "5b0f3c1e-8a41-4c5e-9d0a-1f2e3d4c5b6a";
+        // Shaped like a generated secret: +, = and & must reach the token server encoded.
+        private const string ClientSecret = "secreto+pruebas/1=&2";
         public static readonly string SettingsFile = Path.Combine(AppContext.BaseDirectory, @"App_Data\") + "BitacoraSettings.json";
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "bitacora-tests-" + Guid.NewGuid().ToString("N"));
         public readonly Dictionary<string, object> Settings;
@@ -55,7 +57,7 @@ namespace BitacoraHelper.Tests
             {
                 ["BitacoraUrl"] = $"http://127.0.0.1:{_cloudPort}",
                 ["ClientId"] = "cliente-pruebas",
-                ["ClientSecret"] = "secreto-pruebas",
+                ["ClientSecret"] = ClientSecret,
                 ["TipoVersion"] = "1",
                 ["ConexionBDIntegraciones"] = $"Server=127.0.0.1,{sqlPort};Database=Bitacora;User Id=pruebas;Password=pruebas;",
                 ["DirectorioDeBitacora"] = Path.Combine(Folder, "bitacora"),
@@ -99,7 +101,7 @@ namespace BitacoraHelper.Tests
         }
 
         public void StartCloud() =>
-            _cloud = Start("BitacoraCloud", _cloudPort, $"--urls http://127.0.0.1:{_cloudPort} --ClientId cliente-pruebas --ClientSecret secreto-pruebas");
+            _cloud = Start("BitacoraCloud", _cloudPort, $"--urls http://127.0.0.1:{_cloudPort} --ClientId cliente-pruebas --ClientSecret {ClientSecret}");
 
         /// <summary>The last JSON line that the cloud stand-in printed for that entry.</summary>
         public Newtonsoft.Json.Linq.JObject CloudEntry(int idBitacora)
