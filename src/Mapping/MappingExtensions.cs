@@ -17,9 +17,8 @@ namespace BitacoraHelper.Mapping
         {
             if (string.IsNullOrEmpty(clavecliente))
             {
-                // Throws when IdClienteConfiguracion has no match in "Clientes", since
-                // FirstOrDefault returns null.
-                clavecliente = BitacoraSettingsHelper.GetSetting<Newtonsoft.Json.Linq.JArray>("Clientes").ToObject<Clientes[]>().FirstOrDefault(x => x.id.Equals(model.IdClienteConfiguracion)).claveCliente;
+                // Null when IdClienteConfiguracion has no match in "Clientes".
+                clavecliente = BitacoraSettingsHelper.GetSetting<Newtonsoft.Json.Linq.JArray>("Clientes").ToObject<Clientes[]>().FirstOrDefault(x => x.id.Equals(model.IdClienteConfiguracion))?.claveCliente;
             }
             
             var modelToSend = new BitacoraInsertarRequest

@@ -52,9 +52,8 @@ namespace BitacoraHelper.Services
                 string nombreArchivo = LogFileHelper.GuardarArchivo(nombreMetodo, model.IdClienteConfiguracion, model.BitacoraCloud.CodigoError, model.BitacoraCloud.MensajeError, model);
                 string pathArchivo = LogFileHelper.ObtenerPath();
 
-                // FirstOrDefault returns null for an unknown client id, so .claveCliente throws;
-                // the later "?? \"\"" only covers a client whose key is null.
-                var idCliente = BitacoraSettingsHelper.GetSetting<JArray>("Clientes").ToObject<Clientes[]>().FirstOrDefault(x => x.id.Equals(model.IdClienteConfiguracion)).claveCliente;
+                // A client id not listed in "Clientes" gives a null key, stored as "" below.
+                var idCliente = BitacoraSettingsHelper.GetSetting<JArray>("Clientes").ToObject<Clientes[]>().FirstOrDefault(x => x.id.Equals(model.IdClienteConfiguracion))?.claveCliente;
 
                 sqlparameters = new List<System.Data.SqlClient.SqlParameter>();
                 sqlparameters
