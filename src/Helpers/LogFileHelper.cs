@@ -35,7 +35,7 @@ namespace BitacoraHelper.Helpers
             // second, e.g. "Carga Autos", "12" at 14:05:09 on 3 Mar 2024 gives
             // "CargaAutos_12_20240303140509.txt"; two calls in the same second with the same
             // inputs overwrite one file.
-            string NombreArchivo = String.Format(NombreProceso.Replace(" ", "") + "_" + IdDealer + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".txt");
+            string NombreArchivo = String.Format("{0}_{1}_{2}.txt", NombreProceso.Replace(" ", ""), IdDealer, DateTime.Now.ToString("yyyyMMddHHmmss"));
             string JSON;
             // Only when both error code and description are non-empty is the data wrapped in an
             // error model; otherwise only the data is written.
