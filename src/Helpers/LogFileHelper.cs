@@ -32,10 +32,10 @@ namespace BitacoraHelper.Helpers
         {
             string DirectorioArchivo = ObtenerPath();
             // The name is process name with spaces removed, dealer id and local time to the
-            // second, e.g. "Carga Autos", "12" at 14:05:09 on 3 Mar 2024 gives
-            // "CargaAutos_12_20240303140509.txt"; two calls in the same second with the same
-            // inputs overwrite one file.
-            string NombreArchivo = String.Format("{0}_{1}_{2}.txt", NombreProceso.Replace(" ", ""), IdDealer, DateTime.Now.ToString("yyyyMMddHHmmss"));
+            // millisecond, e.g. "Carga Autos", "12" at 14:05:09.250 on 3 Mar 2024 gives
+            // "CargaAutos_12_20240303140509250.txt", so the response file of an operation completed
+            // within the same second does not overwrite its request file.
+            string NombreArchivo = String.Format("{0}_{1}_{2}.txt", NombreProceso.Replace(" ", ""), IdDealer, DateTime.Now.ToString("yyyyMMddHHmmssfff"));
             string JSON;
             // Only when both error code and description are non-empty is the data wrapped in an
             // error model; otherwise only the data is written.

@@ -52,6 +52,7 @@ namespace BitacoraHelper.Tests
             Assert.Equal("201", row["statusCode"]);
             Assert.Equal("Creado", row["descripcionStatus"]);
             Assert.True(File.Exists(Path.Combine((string)row["RutaDocumentoRespuesta"], (string)row["NombreDocumentoRespuesta"])));
+            Assert.Contains("\"IdClienteConfiguracion\"", File.ReadAllText(Path.Combine((string)row["RutaDocumentoPeticion"], (string)row["NombreDocumentoPeticion"])));
             var entry = _standIns.CloudEntry(inserted.IdBitacoraCloud);
             Assert.Equal((int)Situacion.Exito, (int)entry["situacion"]);
             Assert.Equal("Pedido surtido", (string)entry["resultado"]);

@@ -4,7 +4,6 @@ using BitacoraHelper.Services;
 using BitacoraHelper.Tasks;
 using System;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace BitacoraHelper.Tests
@@ -33,8 +32,6 @@ namespace BitacoraHelper.Tests
             }
 
             Assert.Equal("Ocurrió un error al registrar en BitacoraCloud: No se obtuvo respuesta del servicio de bitácora en la nube.", Assert.Single(withoutResponse.Errores));
-            // Files are named to the second: the response file must not take the request file's name.
-            Thread.Sleep(1000);
             var update = new UpdateBitacora();
             update.BitacoraIntegraciones.IdBitacoraIntegraciones = withResponse.IdBitacoraIntegraciones;
             update.BitacoraCloud.Situacion = Situacion.Exito;
