@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel.DataAnnotations;
 using System.Dynamic;
 
@@ -53,8 +54,8 @@ namespace BitacoraHelper.Models
     {
         public UpdateBitacoraIntegraciones()
         {
-            // Defaults to "1", the same origin value the insert uses.
-            StatusOrigen = "1"; //En automático le pondrá a la HH que es la fuente de la información que se genere.
+            // Defaults to Procesado ("1"); the insert stores NoProcesado.
+            StatusOrigen = Convert.ToString((int)EstatusOrigen.Procesado); //En automático le pondrá a la HH que es la fuente de la información que se genere.
         }
 
         [Required(ErrorMessage = "IdBitacoraIntegraciones es requerido")]

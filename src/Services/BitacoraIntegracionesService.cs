@@ -60,19 +60,19 @@ namespace BitacoraHelper.Services
                 .Add(new System.Data.SqlClient.SqlParameter("@IdDealer", model.IdClienteConfiguracion));
                 sqlparameters
                 .Add(new System.Data.SqlClient.SqlParameter("@Referencia", model.Referencia ?? ""));
-                // Origin is always "1" and the SQL converts it to varchar(5).
+                // Origin is always Recepcion ("1") and the SQL converts it to varchar(5).
                 sqlparameters
-                .Add(new System.Data.SqlClient.SqlParameter("@OrigenOperacion", Convert.ToString(1)));
+                .Add(new System.Data.SqlClient.SqlParameter("@OrigenOperacion", Convert.ToString((int)OrigenOperacion.Recepcion)));
                 sqlparameters
                 .Add(new System.Data.SqlClient.SqlParameter("@ClaveProceso", model.BitacoraCloud.ClaveProceso));
                 sqlparameters
                 .Add(new System.Data.SqlClient.SqlParameter("@Usuario", string.IsNullOrEmpty(model.ReferenciaUsuario) ? "" : model.ReferenciaUsuario));
                 sqlparameters
-                .Add(new System.Data.SqlClient.SqlParameter("@StatusOrigen", Convert.ToString(0)));
+                .Add(new System.Data.SqlClient.SqlParameter("@StatusOrigen", Convert.ToString((int)EstatusOrigen.NoProcesado)));
                 sqlparameters
                 .Add(new System.Data.SqlClient.SqlParameter("@StatusCode", model.BitacoraIntegraciones.CodigoEstatus));
                 sqlparameters
-                .Add(new System.Data.SqlClient.SqlParameter("@Estatus", 1));
+                .Add(new System.Data.SqlClient.SqlParameter("@Estatus", (int)StatusBitacoraIntegraciones.Activo));
                 sqlparameters
                 .Add(new System.Data.SqlClient.SqlParameter("@VersionProducto", model.Version));
                 sqlparameters
