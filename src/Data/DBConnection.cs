@@ -1,7 +1,6 @@
 using BitacoraHelper.Configuration;
 using System.Data;
 using System.Data.SqlClient;
-using System.Linq;
 
 namespace BitacoraHelper.Data
 {
@@ -85,7 +84,7 @@ namespace BitacoraHelper.Data
                 Query.CommandText = query;
                 if (parameters != null)
                 {
-                    Query.Parameters.AddRange(parameters.ToArray());
+                    Query.Parameters.AddRange(parameters);
                 }
 
                 conexion.Open();
@@ -111,7 +110,7 @@ namespace BitacoraHelper.Data
                 Query.CommandText = query;
                 if (parameters != null)
                 {
-                    Query.Parameters.AddRange(parameters.ToArray());
+                    Query.Parameters.AddRange(parameters);
                 }
 
                 conexion.Open();

@@ -15,8 +15,7 @@ namespace BitacoraHelper.Helpers
         {
             var client = new RestClient(path);
             var request = CreateRestRequest(data, token);
-            var response = await client.ExecuteAsync(request);
-            return response;
+            return await client.ExecuteAsync(request);
         }
 
         private static RestRequest CreateRestRequest(object data = null, string token = null)

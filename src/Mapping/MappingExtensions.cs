@@ -21,7 +21,7 @@ namespace BitacoraHelper.Mapping
                 clavecliente = BitacoraSettingsHelper.GetSetting<Newtonsoft.Json.Linq.JArray>("Clientes").ToObject<Clientes[]>().FirstOrDefault(x => x.id.Equals(model.IdClienteConfiguracion))?.claveCliente;
             }
             
-            var modelToSend = new BitacoraInsertarRequest
+            return new BitacoraInsertarRequest
             {
                 clave_cliente = clavecliente,
                 tipo_version = tipoVersion,
@@ -44,9 +44,6 @@ namespace BitacoraHelper.Mapping
                 mensaje_error = model.BitacoraCloud.MensajeError,
                 referencia_usuario = model.ReferenciaUsuario
             };
-
-            return modelToSend;
-
         }
         
         /// <summary>
@@ -56,7 +53,7 @@ namespace BitacoraHelper.Mapping
         /// <returns></returns>
         public static BitacoraActualizarRequest ToBitacoraActualizarRequest(this UpdateBitacora model)
         {
-            BitacoraActualizarRequest modelToSend = new BitacoraActualizarRequest
+            return new BitacoraActualizarRequest
             {
                 id_bitacora = model.BitacoraCloud.IdBitacora,
                 situacion = (int)model.BitacoraCloud.Situacion > 0 ? (int)model.BitacoraCloud.Situacion : (int?)null,
@@ -70,8 +67,6 @@ namespace BitacoraHelper.Mapping
                 resultado = string.IsNullOrEmpty(model.BitacoraCloud.Resultado) ? "" : model.BitacoraCloud.Resultado,
                 fecha_hora_actualizacion = DateTime.Now
             };
-
-            return modelToSend;
         }
     }
 }

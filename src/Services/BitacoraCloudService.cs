@@ -97,8 +97,7 @@ namespace BitacoraHelper.Services
                         return (successResponse.id_bitacora, null);
                     case HttpStatusCode.BadRequest:
                         BitacoraErrorResponse errorResponse = JsonConvert.DeserializeObject<BitacoraErrorResponse>(content.Content);
-                        string message = "Ocurrió un error al actualizar en BitacoraCloud: " + string.Join(" ", errorResponse.errores);
-                        return (0, message);
+                        return (0, "Ocurrió un error al actualizar en BitacoraCloud: " + string.Join(" ", errorResponse.errores));
                     case HttpStatusCode.Unauthorized:
                         BitacoraUnauthorizedResponse unauthorizedResponse = JsonConvert.DeserializeObject<BitacoraUnauthorizedResponse>(content.Content);
                         return (0, "Ocurrió un error al actualizar en BitacoraCloud: " + unauthorizedResponse.Message);

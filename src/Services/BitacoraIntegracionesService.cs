@@ -190,7 +190,7 @@ namespace BitacoraHelper.Services
                 .Add(new System.Data.SqlClient.SqlParameter("@Intentos", model.BitacoraIntegraciones.Intentos));
                 sqlparameters
                .Add(new System.Data.SqlClient.SqlParameter("@StatusOrigen", model.BitacoraIntegraciones.StatusOrigen ?? ""));
-                return _dbConnection.Update(QueryUpdateBitacoraIntegraciones(), sqlparameters.ToArray()) > 0 ? true : false;
+                return _dbConnection.Update(QueryUpdateBitacoraIntegraciones(), sqlparameters.ToArray()) > 0;
             }
             catch (Exception ex)
             {
