@@ -151,16 +151,16 @@ namespace BitacoraHelper
         /// </summary>
         public static ResponseBitacoraHelper InsertBitacora(InsertBitacora model)
         {
-            Task<ResponseBitacoraHelper> tas = Task.Run(async () => await InsertBitacoraAsync(model));
-            tas.Wait();
-            return tas.Result;
+            Task<ResponseBitacoraHelper> task = Task.Run(async () => await InsertBitacoraAsync(model));
+            task.Wait();
+            return task.Result;
         }
 
         public static ResponseBitacoraHelper UpdateBitacora(UpdateBitacora model)
         {
-            Task<ResponseBitacoraHelper> tas = Task.Run(async () => await UpdateBitacoraAsync(model));
-            tas.Wait();
-            return tas.Result;
+            Task<ResponseBitacoraHelper> task = Task.Run(async () => await UpdateBitacoraAsync(model));
+            task.Wait();
+            return task.Result;
         }
         #endregion
     }

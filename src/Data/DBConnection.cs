@@ -25,17 +25,17 @@ namespace BitacoraHelper.Data
             DataTable Consulta = new DataTable();
             using (SqlConnection conexion = new SqlConnection(_connectionString))
             {
-                SqlCommand Query = new SqlCommand();
+                SqlCommand Comando = new SqlCommand();
 
                 // The connection opens before the adapter runs, and the using block closes it even
                 // when Fill throws.
                 conexion.Open();
-                Query.CommandTimeout = _timeOut;
-                Query.CommandType = CommandType.Text;
-                Query.Connection = conexion;
-                Query.CommandText = query;
+                Comando.CommandTimeout = _timeOut;
+                Comando.CommandType = CommandType.Text;
+                Comando.Connection = conexion;
+                Comando.CommandText = query;
 
-                SqlDataAdapter DataAdapter = new SqlDataAdapter(Query);
+                SqlDataAdapter DataAdapter = new SqlDataAdapter(Comando);
                 DataAdapter.Fill(Consulta);
 
                 conexion.Close();
@@ -49,18 +49,18 @@ namespace BitacoraHelper.Data
             DataTable Consulta = new DataTable();
             using (SqlConnection conexion = new SqlConnection(_connectionString))
             {
-                SqlCommand Query = new SqlCommand();
+                SqlCommand Comando = new SqlCommand();
 
                 conexion.Open();
-                Query.CommandTimeout = _timeOut;
-                Query.CommandType = CommandType.Text;
-                Query.Connection = conexion;
-                Query.CommandText = query;
+                Comando.CommandTimeout = _timeOut;
+                Comando.CommandType = CommandType.Text;
+                Comando.Connection = conexion;
+                Comando.CommandText = query;
                 // AddRange throws on a null array, unlike Insert and Update which skip null
                 // parameters.
-                Query.Parameters.AddRange(parameters);
+                Comando.Parameters.AddRange(parameters);
 
-                SqlDataAdapter DataAdapter = new SqlDataAdapter(Query);
+                SqlDataAdapter DataAdapter = new SqlDataAdapter(Comando);
                 DataAdapter.Fill(Consulta);
 
                 conexion.Close();
@@ -78,20 +78,20 @@ namespace BitacoraHelper.Data
             object result;
             using (SqlConnection conexion = new SqlConnection(_connectionString))
             {
-                SqlCommand Query = new SqlCommand();
-                Query.CommandType = CommandType.Text;
-                Query.Connection = conexion;
-                Query.CommandText = query;
+                SqlCommand Comando = new SqlCommand();
+                Comando.CommandType = CommandType.Text;
+                Comando.Connection = conexion;
+                Comando.CommandText = query;
                 if (parameters != null)
                 {
-                    Query.Parameters.AddRange(parameters);
+                    Comando.Parameters.AddRange(parameters);
                 }
 
                 conexion.Open();
                 
                 // Returns the first column of the first row, or null when the query yields no
                 // rows, so the query must select the new key itself.
-                result = Query.ExecuteScalar();
+                result = Comando.ExecuteScalar();
                 conexion.Close();
             }
             
@@ -103,20 +103,20 @@ namespace BitacoraHelper.Data
             int result;
             using (SqlConnection conexion = new SqlConnection(_connectionString))
             {
-                SqlCommand Query = new SqlCommand();
+                SqlCommand Comando = new SqlCommand();
 
-                Query.CommandType = CommandType.Text;
-                Query.Connection = conexion;
-                Query.CommandText = query;
+                Comando.CommandType = CommandType.Text;
+                Comando.Connection = conexion;
+                Comando.CommandText = query;
                 if (parameters != null)
                 {
-                    Query.Parameters.AddRange(parameters);
+                    Comando.Parameters.AddRange(parameters);
                 }
 
                 conexion.Open();
 
                 // Returns rows affected; with NOCOUNT on this can be -1.
-                result = Query.ExecuteNonQuery();
+                result = Comando.ExecuteNonQuery();
                 conexion.Close();
             }
 

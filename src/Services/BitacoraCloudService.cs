@@ -43,17 +43,17 @@ namespace BitacoraHelper.Services
 
                 // TipoVersion must be an integer string. A bad value throws, and the catch below
                 // reports it as an error.
-                IRestResponse content = await RequestHelper.NewRequestAsync($"{_serverOptions.BitacoraApiUrl.TrimEnd('/')}/api/v1.0/bitacora/agregar", token, model.ToBitacoraInsertarRequest(Convert.ToInt32(_settings.ApplicationSettings.TipoVersion), clavecliente));
-                switch (content.StatusCode)
+                IRestResponse response = await RequestHelper.NewRequestAsync($"{_serverOptions.BitacoraApiUrl.TrimEnd('/')}/api/v1.0/bitacora/agregar", token, model.ToBitacoraInsertarRequest(Convert.ToInt32(_settings.ApplicationSettings.TipoVersion), clavecliente));
+                switch (response.StatusCode)
                 {
                     case HttpStatusCode.OK:
-                        BitacoraSuccessResponse successResponse = JsonConvert.DeserializeObject<BitacoraSuccessResponse>(content.Content);
+                        BitacoraSuccessResponse successResponse = JsonConvert.DeserializeObject<BitacoraSuccessResponse>(response.Content);
                         return (successResponse.id_bitacora, null);
                     case HttpStatusCode.BadRequest:
-                        BitacoraErrorResponse errorResponse = JsonConvert.DeserializeObject<BitacoraErrorResponse>(content.Content);
+                        BitacoraErrorResponse errorResponse = JsonConvert.DeserializeObject<BitacoraErrorResponse>(response.Content);
                         return (0, "Ocurrió un error al registrar en BitacoraCloud: " + string.Join(" ", errorResponse.errores));
                     case HttpStatusCode.Unauthorized:
-                        BitacoraUnauthorizedResponse unauthorizedResponse = JsonConvert.DeserializeObject<BitacoraUnauthorizedResponse>(content.Content);
+                        BitacoraUnauthorizedResponse unauthorizedResponse = JsonConvert.DeserializeObject<BitacoraUnauthorizedResponse>(response.Content);
                         return (0, "Ocurrió un error al registrar en BitacoraCloud: " + unauthorizedResponse.Message);
                     // A StatusCode of 0 means no HTTP response was received, for example on a
                     // connection failure.
@@ -74,9 +74,9 @@ namespace BitacoraHelper.Services
         /// </summary>
         public (int, string) InsertBitacoraCloud(InsertBitacora model, string clavecliente = null)
         {
-            Task<(int, string)> tas = Task.Run(async () => await InsertBitacoraCloudAsync(model, clavecliente));
-            tas.Wait();
-            return tas.Result;
+            Task<(int, string)> task = Task.Run(async () => await InsertBitacoraCloudAsync(model, clavecliente));
+            task.Wait();
+            return task.Result;
         }
 
         /// <summary>
@@ -88,18 +88,18 @@ namespace BitacoraHelper.Services
             {
                 string token = RequestHelper.GetToken(new TokenRequest(_serverOptions.ClientId, _serverOptions.ClientSecret), $"{_serverOptions.BitacoraApiUrl.TrimEnd('/')}/identity/connect/token", true);
 
-                IRestResponse content = await RequestHelper.NewRequestAsync($"{_serverOptions.BitacoraApiUrl.TrimEnd('/')}/api/v1.0/bitacora/actualizar", token, model.ToBitacoraActualizarRequest());
+                IRestResponse response = await RequestHelper.NewRequestAsync($"{_serverOptions.BitacoraApiUrl.TrimEnd('/')}/api/v1.0/bitacora/actualizar", token, model.ToBitacoraActualizarRequest());
 
-                switch (content.StatusCode)
+                switch (response.StatusCode)
                 {
                     case HttpStatusCode.OK:
-                        BitacoraSuccessResponse successResponse = JsonConvert.DeserializeObject<BitacoraSuccessResponse>(content.Content);
+                        BitacoraSuccessResponse successResponse = JsonConvert.DeserializeObject<BitacoraSuccessResponse>(response.Content);
                         return (successResponse.id_bitacora, null);
                     case HttpStatusCode.BadRequest:
-                        BitacoraErrorResponse errorResponse = JsonConvert.DeserializeObject<BitacoraErrorResponse>(content.Content);
+                        BitacoraErrorResponse errorResponse = JsonConvert.DeserializeObject<BitacoraErrorResponse>(response.Content);
                         return (0, "Ocurrió un error al actualizar en BitacoraCloud: " + string.Join(" ", errorResponse.errores));
                     case HttpStatusCode.Unauthorized:
-                        BitacoraUnauthorizedResponse unauthorizedResponse = JsonConvert.DeserializeObject<BitacoraUnauthorizedResponse>(content.Content);
+                        BitacoraUnauthorizedResponse unauthorizedResponse = JsonConvert.DeserializeObject<BitacoraUnauthorizedResponse>(response.Content);
                         return (0, "Ocurrió un error al actualizar en BitacoraCloud: " + unauthorizedResponse.Message);
                     // The message here says "registrar" even though this is an update; callers
                     // matching message text should note this.
@@ -120,9 +120,9 @@ namespace BitacoraHelper.Services
         /// </summary>
         public (int, string) UpdateBitacoraCloud(UpdateBitacora model)
         {
-            Task<(int, string)> tas = Task.Run(async () => await UpdateBitacoraCloudAsync(model));
-            tas.Wait();
-            return tas.Result;
+            Task<(int, string)> task = Task.Run(async () => await UpdateBitacoraCloudAsync(model));
+            task.Wait();
+            return task.Result;
         }
     }
 }

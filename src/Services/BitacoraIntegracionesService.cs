@@ -212,10 +212,10 @@ namespace BitacoraHelper.Services
                 new System.Data.SqlClient.SqlParameter("@IntentosMaximos", maxTries)
             };
             
-            var dr = _dbConnection.ReadConsulta(QueryGetPendingRows(), parameters);
-            if (dr.Rows.Count > 0)
+            var pendingTable = _dbConnection.ReadConsulta(QueryGetPendingRows(), parameters);
+            if (pendingTable.Rows.Count > 0)
             {
-                foreach (DataRow item in dr.Rows)
+                foreach (DataRow item in pendingTable.Rows)
                 {
                     string requestFilePath = item["RutaDocumentoPeticion"].ToString();
                     string requestFileName = item["NombreDocumentoPeticion"].ToString();
