@@ -131,7 +131,7 @@ namespace BitacoraHelper.Tasks
                 isValid = false;
                 errors.Add("No es posible recuperar la clave del cliente del campo idCliente de la tabla de bitacoraIntegraciones");
             }
-            else if (!Guid.TryParse(model.clavecliente, out Guid guidIdCliente))
+            else if (!Guid.TryParse(model.clavecliente, out _))
             {
                 isValid = false;
                 errors.Add("La clave del cliente del campo idCliente de la tabla de bitacoraIntegraciones no tiene el formato correcto. Este dato debe ser un GUID.");
